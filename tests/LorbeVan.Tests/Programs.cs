@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Web.Script.Serialization;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Runs the built programs the way their users do (under Mono here) and lays out test folders.
+internal static class Programs
+{
+    public static string Bin(string name, string file)
+    {
+        return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", name, file));
+    }
+
+    public static string TempDir()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "lorbevan-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    public static Process Start(string exe, string args, string dataHome = null)
+    {
+        var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
+        info.EnvironmentVariables["MONO_IOMAP"] = "all";
+        if (dataHome != null) info.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
+        return Process.Start(info);
+    }
+
+    public static int Run(string exe, string args, string dataHome = null, int seconds = 60)
+    {
+        using (Process process = Start(exe, args, dataHome))
+        {
+            if (!process.WaitForExit(seconds * 1000)) { process.Kill(); throw new TimeoutException(exe + " " + args); }
+            return process.ExitCode;
+        }
+    }
+
+    public static string Hash(string path)
+    {
+        using (var sha = SHA256.Create()) using (var input = File.OpenRead(path))
+            return BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "").ToLowerInvariant();
+    }
+
+    // Writes the files, a distribution.json and a manifest.json listing them all with their SHA-256.
+    public static string Tree(string root, Dictionary<string, string> files)
+    {
+        Directory.CreateDirectory(root);
+        var all = new Dictionary<string, string>(files) { { "distribution.json", "{\"product\":\"LorbeVan Messenger\",\"version\":\"0.2.2-beta\"}" } };
+        var manifest = new Dictionary<string, string>();
+        foreach (var file in all)
+        {
+            string path = Path.Combine(root, file.Key);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, file.Value, Encoding.UTF8);
+            manifest[file.Key] = Hash(path);
+        }
+        File.WriteAllText(Path.Combine(root, "manifest.json"), new JavaScriptSerializer().Serialize(manifest));
+        return root;
+    }
+}
