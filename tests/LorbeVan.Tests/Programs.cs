@@ -64,3 +64,34 @@ internal static class Programs
         return root;
     }
 }
+
+// Runs the UI's awaited work on the test's own thread, the way Application.Run would.
+internal static class Ui
+{
+    public static void Install()
+    {
+        System.Threading.SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
+    }
+
+    public static bool Pump(Func<bool> until, int seconds = 20)
+    {
+        DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!until())
+        {
+            if (DateTime.UtcNow > end) return false;
+            System.Windows.Forms.Application.DoEvents();
+            System.Threading.Thread.Sleep(20);
+        }
+        return true;
+    }
+
+    public static string Window(string name)
+    {
+        using (var search = Process.Start(new ProcessStartInfo("xdotool", "search --name \"" + name + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+        {
+            string found = search.StandardOutput.ReadToEnd().Trim();
+            search.WaitForExit();
+            return found;
+        }
+    }
+}
