@@ -300,7 +300,7 @@ internal class PublicTransport
         {
             // Only the first process to create the mutex runs; later copies exit at once.
             if (!owner) return;
-            try { Task.WaitAll(Listen(1863 + adjust, "NS"), Listen(1864 + adjust, "SB")); }
+            try { Task.WaitAll(Listen(1863 + adjust, "NS"), Listen(1864 + adjust, "SB"), ListenHttp(18083 + adjust)); }
             catch (Exception e) { Log(e); Environment.ExitCode = 1; }
         }
     }
