@@ -87,11 +87,28 @@ internal static class Ui
 
     public static string Window(string name)
     {
-        using (var search = Process.Start(new ProcessStartInfo("xdotool", "search --name \"" + name + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+        using (var search = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"" + name + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
         {
             string found = search.StandardOutput.ReadToEnd().Trim();
             search.WaitForExit();
             return found;
         }
+    }
+}
+
+internal static class Desktop
+{
+    // Answers the first window whose title matches the pattern with a key press, as a user would.
+    public static void Answer(string title, string key)
+    {
+        string window = "";
+        Assert.True(Ui.Pump(() => (window = Ui.Window(title).Split('\n')[0]) != "", 30), "no window " + title);
+        Xdotool("windowfocus " + window);
+        Xdotool("key " + key);
+    }
+
+    private static void Xdotool(string args)
+    {
+        using (var run = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false })) run.WaitForExit();
     }
 }
