@@ -58,7 +58,7 @@ public class LauncherTests
         string home = Install(), root = Path.Combine(home, "LorbeVan");
         var seen = new HashSet<string>();
         bool watching = true;
-        var watcher = new Thread(() => { while (Volatile.Read(ref watching)) { foreach (var p in Running(home)) lock (seen) seen.Add(p.Value); Thread.Sleep(5); } });
+        var watcher = new Thread(() => { while (Volatile.Read(ref watching)) { foreach (var p in Running(home)) lock (seen) seen.Add(p.Value); Thread.Sleep(5); } }) { IsBackground = true };
         watcher.Start();
         try
         {
