@@ -37,7 +37,7 @@ public class TransportTests
                     client.ReceiveTimeout = 15000;
                     var received = new MemoryStream();
                     byte[] buffer = new byte[256];
-                    while (received.Length < sent.Length) received.Write(buffer, 0, client.GetStream().Read(buffer, 0, buffer.Length));
+                    for (int read; received.Length < sent.Length && (read = client.GetStream().Read(buffer, 0, buffer.Length)) > 0;) received.Write(buffer, 0, read);
                     Assert.Equal(sent, received.ToArray());
                 }
                 Assert.True(Ui.Pump(() => Closes() > closes, 15));
