@@ -13,14 +13,20 @@ public class FourInARowTests
     {
         var data = new Dictionary<string, object>();
         for (int i = 0; i < pairs.Length; i += 2) data[(string)pairs[i]] = pairs[i + 1];
-        return System.Threading.Tasks.Task.Run(() => P4Hub.Api(email, data, false)).GetAwaiter().GetResult();
+        return Call(email, data, false);
+    }
+
+    // Off the UI context, so that waiting for the request cannot block its own continuation.
+    private static Dictionary<string, object> Call(string email, Dictionary<string, object> data, bool login)
+    {
+        return System.Threading.Tasks.Task.Run(() => P4Hub.Api(email, data, login)).GetAwaiter().GetResult();
     }
 
     // Signs in as the login dialog does: the games-login request, then the saved token.
     private static string SignIn(string name)
     {
         string email = name + Guid.NewGuid().ToString("N").Substring(0, 6) + "@lorbevan.example";
-        var data = System.Threading.Tasks.Task.Run(() => P4Hub.Api(email, new Dictionary<string, object> { { "email", email }, { "password", "secret" } }, true)).GetAwaiter().GetResult();
+        var data = Call(email, new Dictionary<string, object> { { "email", email }, { "password", "secret" } }, true);
         P4Hub.SaveToken(email, (string)data["token"]);
         return email;
     }
@@ -48,7 +54,7 @@ public class FourInARowTests
             using (var guestWindow = new P4Window(guest, host, Api(guest, "op", "state", "id", id)))
             {
                 guestWindow.Show();
-                Ui.Pump(() => guestWindow.Controls["Accept"].Visible);
+                Assert.True(Ui.Pump(() => guestWindow.Controls["Accept"].Visible));
                 ((Button)guestWindow.Controls["Accept"]).PerformClick();
                 Assert.True(Ui.Pump(() => Saved(guest) != null && (string)Saved(guest)["status"] == "playing"));
                 foreach (int column in new[] { 0, 1, 0, 1, 0, 1, 0 })
