@@ -214,6 +214,9 @@ internal class Games
         Application.EnableVisualStyles();
         if (args.Length > 0 && args[0] == "--play") { Application.Run(new TetrisWindow()); return; }
         if (args.Length == 3 && args[0] == "--p4") { Application.Run(new P4Window(args[1], args[2], null)); return; }
+        // P4Hub's awaits come back to this thread through this context; Application.Run installs it
+        // on Windows, Mono's does not.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         // The named mutex allows only one launcher per session. A second instance returns straight
         // away.
         bool created; using (new Mutex(true, "Local\\QuanoDex", out created)) { if (!created) return; P4Hub.Start();

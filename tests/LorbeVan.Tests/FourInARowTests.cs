@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
@@ -91,24 +91,25 @@ public class FourInARowTests
     }
 
     [Fact]
-    public void AWaitingInvitationOpensOneWindowOnce()
+    public void TheGamesLoopOpensOneWindowForAnInvitationAndItsAcceptStartsTheGame()
     {
-        Games.Dir = Programs.TempDir();
-        Ui.Install();
+        string home = Programs.TempDir();
+        Games.Dir = Directory.CreateDirectory(Path.Combine(home, "LorbeVan", "Games")).FullName;
         string host = SignIn("host"), guest = SignIn("guest");
         File.WriteAllText(Path.Combine(Games.Dir, "account.txt"), guest);
-        Api(host, "op", "create", "peer", guest);
-        P4Hub.Start();
-        var timer = (Timer)typeof(P4Hub).GetField("timer", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-        try
+        string id = (string)Api(host, "op", "create", "peer", guest)["id"];
+        // "Puissance 4 — LorbeVan · <guest>"; the test host's locale may not pass on the other characters.
+        string title = "^Puissance 4 .+ LorbeVan .+ " + guest + "$", window = "";
+        using (Process games = Programs.Start(Programs.Bin("LorbeVanGames", "LorbeVanGames.exe"), "", home))
         {
-            Func<P4Window[]> open = () => Application.OpenForms.OfType<P4Window>().ToArray();
-            Assert.True(Ui.Pump(() => open().Length == 1));
-            Ui.Pump(() => false, 5);
-            Assert.Single(open());
-            Assert.Equal("Puissance 4 — LorbeVan · " + guest, open()[0].Text);
-            open()[0].Close();
+            try
+            {
+                Assert.True(Ui.Pump(() => (window = Ui.Window(title)) != "", 30), "no window " + title);
+                Desktop.Click(window, 18 + 60, 500 + 14);
+                Assert.True(Ui.Pump(() => (string)Api(guest, "op", "state", "id", id)["status"] == "playing"));
+                Assert.Equal(window, Ui.Window(title));
+            }
+            finally { games.Kill(); }
         }
-        finally { timer.Stop(); }
     }
 }

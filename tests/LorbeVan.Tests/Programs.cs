@@ -107,6 +107,12 @@ internal static class Desktop
         Xdotool("key " + key);
     }
 
+    // Clicks at a place given in the window's own coordinates.
+    public static void Click(string window, int x, int y)
+    {
+        Xdotool("mousemove --window " + window + " " + x + " " + y + " click 1");
+    }
+
     private static void Xdotool(string args)
     {
         using (var run = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false })) run.WaitForExit();
