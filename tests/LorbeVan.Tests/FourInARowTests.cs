@@ -99,12 +99,12 @@ public class FourInARowTests
         File.WriteAllText(Path.Combine(Games.Dir, "account.txt"), guest);
         string id = (string)Api(host, "op", "create", "peer", guest)["id"];
         // "Puissance 4 — LorbeVan · <guest>"; the test host's locale may not pass on the other characters.
-        string title = "^Puissance 4 .+ LorbeVan .+ " + guest + "$", window = "";
+        string title = "^Puissance 4 .+ LorbeVan .+ " + guest + "$";
         using (Process games = Programs.Start(Programs.Bin("LorbeVanGames", "LorbeVanGames.exe"), "", home))
         {
             try
             {
-                Assert.True(Ui.Pump(() => (window = Ui.Window(title)) != "", 30), "no window " + title);
+                string window = Desktop.Wait(title);
                 Desktop.Click(window, 18 + 60, 500 + 14);
                 Assert.True(Ui.Pump(() => (string)Api(guest, "op", "state", "id", id)["status"] == "playing"));
                 Assert.Equal(window, Ui.Window(title));

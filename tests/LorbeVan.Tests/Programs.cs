@@ -98,11 +98,18 @@ internal static class Ui
 
 internal static class Desktop
 {
-    // Answers the first window whose title matches the pattern with a key press, as a user would.
-    public static void Answer(string title, string key)
+    // Waits for a visible window whose title matches the pattern and gives the first one's id.
+    public static string Wait(string title)
     {
         string window = "";
         Assert.True(Ui.Pump(() => (window = Ui.Window(title).Split('\n')[0]) != "", 30), "no window " + title);
+        return window;
+    }
+
+    // Answers the first window whose title matches the pattern with a key press, as a user would.
+    public static void Answer(string title, string key)
+    {
+        string window = Wait(title);
         Xdotool("windowfocus " + window);
         Xdotool("key " + key);
     }
