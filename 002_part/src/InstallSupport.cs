@@ -63,6 +63,7 @@ internal static class InstallSupport {
             using(RegistryKey wink=hk.OpenSubKey(hive+@"LorbeVan.WinkControlOverlay\CLSID")){
                 if(wink!=null&&Convert.ToString(wink.GetValue(""))==Wink)hk.DeleteSubKeyTree(hive+@"LorbeVan.WinkControlOverlay",false);
             }
+            hk.DeleteSubKeyTree(hive+@"AppID\"+App,false);
         }
         foreach(string link in new[]{Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"LorbeVan Messenger.lnk"),Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),@"LorbeVan\LorbeVan Messenger.lnk")})
             try { File.Delete(link); } catch { }

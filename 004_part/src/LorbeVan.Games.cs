@@ -138,7 +138,7 @@ internal class Games
             {
                 // The process can exit between enumeration and lookup, and MainModule can throw.
                 // Any failure skips the window.
-                Process proc = Process.GetProcessById((int)pid);
+                using (Process proc = Process.GetProcessById((int)pid))
                 if (proc.ProcessName != "msnmsgr" || !proc.MainModule.FileName.StartsWith(Root, StringComparison.OrdinalIgnoreCase)) return true;
             }
             catch { return true; }

@@ -123,6 +123,7 @@ internal static class InstallSupport
     using(RegistryKey progId=hive.OpenSubKey(environment+@"LorbeVan.WinkControlOverlay\CLSID"))
      if(progId!=null && Convert.ToString(progId.GetValue(""))==Wink)
       hive.DeleteSubKeyTree(environment+@"LorbeVan.WinkControlOverlay",false);
+    hive.DeleteSubKeyTree(environment+@"AppID\"+App,false);
    }
   foreach(string file in new[]{
    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),

@@ -170,7 +170,7 @@ internal class CommunityNews {
             uint pid; GetWindowThreadProcessId(h, out pid);
             // Only visible, non-minimized msnmsgr windows whose executable lives under Root get a
             // panel. A process that exits or denies access is skipped.
-            try { var process = Process.GetProcessById((int)pid); if (process.ProcessName != "msnmsgr" || !process.MainModule.FileName.StartsWith(Root, StringComparison.OrdinalIgnoreCase)) return true; }
+            try { using (var process = Process.GetProcessById((int)pid)) if (process.ProcessName != "msnmsgr" || !process.MainModule.FileName.StartsWith(Root, StringComparison.OrdinalIgnoreCase)) return true; }
             catch { return true; }
             Rectangle zone = Locate(h); if (zone.IsEmpty) return true;
             // accLocation gives screen coordinates, but the panel is a child window, so it is

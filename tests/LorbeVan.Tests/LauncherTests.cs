@@ -14,6 +14,10 @@ public class LauncherTests
 {
     // Mono keeps the registry under ~/.mono/registry, one folder a key.
     private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\LorbeVanMessenger";
+    // The contacts service's AppID key, which registration writes in both registry views.
+    private static readonly string[] AppIdKeys = { @"Software\Classes\AppID\{774BECA1-8DA2-4471-95F5-C45407B37B94}", @"Software\Classes\WOW6432Node\AppID\{774BECA1-8DA2-4471-95F5-C45407B37B94}" };
+
+    private static string Stored(string key) { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono", "registry", "CurrentUser", key.ToLowerInvariant().Replace('\\', '/')); }
 
     // Lays the built payload into a new XDG_DATA_HOME, as the installer lays it into LocalApplicationData.
     private static string Install()
@@ -103,8 +107,9 @@ public class LauncherTests
         var manifest = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(root, "manifest.json")));
         File.WriteAllText(Path.Combine(root, "Games", "tetris-best.txt"), "4200");
         using (var key = Registry.CurrentUser.CreateSubKey(UninstallKey)) { key.SetValue("DisplayName", "LorbeVan Messenger (bêta)"); key.Flush(); }
-        string stored = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono", "registry", "CurrentUser", UninstallKey.ToLowerInvariant().Replace('\\', '/'));
-        Assert.True(Directory.Exists(stored));
+        foreach (string appId in AppIdKeys) using (var key = Registry.CurrentUser.CreateSubKey(appId)) { key.SetValue("", "LorbeVan Contacts"); key.Flush(); }
+        string stored = Stored(UninstallKey);
+        Assert.True(Directory.Exists(stored) && AppIdKeys.All(appId => Directory.Exists(Stored(appId))));
         using (var remove = Programs.Start(Launcher(home), "--remove", home))
         {
             Desktop.Answer("^LorbeVan$", "Return");
@@ -115,6 +120,7 @@ public class LauncherTests
         Assert.False(File.Exists(Path.Combine(root, "manifest.json")));
         Assert.Equal("4200", File.ReadAllText(Path.Combine(root, "Games", "tetris-best.txt")));
         Assert.False(Directory.Exists(stored));
+        foreach (string appId in AppIdKeys) Assert.False(Directory.Exists(Stored(appId)), appId);
 
         File.WriteAllText(Path.Combine(root, "manifest.json"), "{\"Games/tetris-best.txt\":\"\"}");
         using (var refused = Programs.Start(Programs.Bin("LorbeVanMessenger", "LorbeVanMessenger.exe"), "--remove", home))
