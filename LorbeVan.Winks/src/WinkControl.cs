@@ -405,10 +405,10 @@ namespace LorbeVan.Winks
             // frames is 0 when the header cannot be parsed. It is only reported and never limits
             // playback.
             frame=0;ready=1;frames=FrameCount(bytes);
-            var root = Path.Combine(this.root,"web","assets"); Directory.CreateDirectory(root);
+            var assets = Path.Combine(root,"web","assets"); Directory.CreateDirectory(assets);
             // Each accepted movie gets a new random file name under web/assets, so the page never
             // receives a cached earlier movie. The files are never deleted here.
-            var name = Guid.NewGuid().ToString("N")+".swf"; File.WriteAllBytes(Path.Combine(root,name),bytes);
+            var name = Guid.NewGuid().ToString("N")+".swf"; File.WriteAllBytes(Path.Combine(assets,name),bytes);
             virtualMovie="https://sv-winks.local/assets/"+name;
             if(OnReadyStateChange!=null)OnReadyStateChange(1);
             Log("Movie accepted; frames=" + frames);
@@ -421,8 +421,8 @@ namespace LorbeVan.Winks
             {
                 // The client site is reached through a non-public method of Control, found by name
                 // suffix. If no such method exists, the load fails with NotSupportedException.
-                var accessor=typeof(Control).GetMethods(BindingFlags.Instance|BindingFlags.NonPublic);
-                MethodInfo getClient=null;foreach(var method in accessor)if(method.Name.EndsWith("IOleObject.GetClientSite")){getClient=method;break;}
+                var methods=typeof(Control).GetMethods(BindingFlags.Instance|BindingFlags.NonPublic);
+                MethodInfo getClient=null;foreach(var method in methods)if(method.Name.EndsWith("IOleObject.GetClientSite")){getClient=method;break;}
                 if(getClient==null)throw new NotSupportedException("Client site accessor absent");
                 var site=getClient.Invoke(this,null);
                 if(site==null)throw new IOException("No native client site");

@@ -41,9 +41,9 @@ internal class CommunityNews {
     [DllImport("user32.dll")] static extern bool IsIconic(IntPtr h);
 
     [StructLayout(LayoutKind.Sequential)]
-    struct Point { public int X; public int Y; }
+    struct POINT { public int X; public int Y; }
 
-    [DllImport("user32.dll")] static extern bool ScreenToClient(IntPtr h, ref Point p);
+    [DllImport("user32.dll")] static extern bool ScreenToClient(IntPtr h, ref POINT p);
     [DllImport("user32.dll")] static extern IntPtr SetParent(IntPtr child, IntPtr parent);
     [DllImport("user32.dll")] static extern bool SetWindowPos(IntPtr h, IntPtr after, int x, int y, int w, int height, uint flags);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetClassName(IntPtr h, StringBuilder n, int size);
@@ -142,9 +142,9 @@ internal class CommunityNews {
                 using (WebResponse response = request.GetResponse())
                 using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) return reader.ReadToEnd();
             });
-            var manifest = Json.Deserialize<Dictionary<string, object>>(body);
+            var news = Json.Deserialize<Dictionary<string, object>>(body);
             var loaded = new List<Dictionary<string, object>>();
-            foreach (object o in (System.Collections.IEnumerable)manifest["items"]) loaded.Add((Dictionary<string, object>)o);
+            foreach (object o in (System.Collections.IEnumerable)news["items"]) loaded.Add((Dictionary<string, object>)o);
             // The list is replaced as a whole, never edited in place, so Tick never sees a
             // half-built list.
             items = loaded;
@@ -175,7 +175,7 @@ internal class CommunityNews {
             Rectangle zone = Locate(h); if (zone.IsEmpty) return true;
             // accLocation gives screen coordinates, but the panel is a child window, so it is
             // placed in the host's client coordinates.
-            var point = new Point { X = zone.X, Y = zone.Y }; ScreenToClient(h, ref point);
+            var point = new POINT { X = zone.X, Y = zone.Y }; ScreenToClient(h, ref point);
             NewsPanel panel;
             if (!panels.TryGetValue(h, out panel)) {
                 panel = new NewsPanel(); IntPtr ph = panel.Handle; SetParent(ph, h);

@@ -25,7 +25,7 @@ internal class Games
     [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr h);
     [DllImport("user32.dll")] private static extern bool IsWindow(IntPtr h);
     [DllImport("user32.dll")] private static extern bool IsIconic(IntPtr h);
-    [DllImport("user32.dll")] private static extern bool ScreenToClient(IntPtr h, ref P p);
+    [DllImport("user32.dll")] private static extern bool ScreenToClient(IntPtr h, ref POINT p);
     [DllImport("user32.dll")] private static extern IntPtr SetParent(IntPtr child, IntPtr parent);
     [DllImport("user32.dll")] private static extern int GetWindowLong(IntPtr h, int i);
     [DllImport("user32.dll")] private static extern int SetWindowLong(IntPtr h, int i, int v);
@@ -35,7 +35,7 @@ internal class Games
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetClassName(IntPtr h, StringBuilder n, int size);
     [DllImport("oleacc.dll")] private static extern int AccessibleObjectFromWindow(IntPtr h, uint id, ref Guid iid, [MarshalAs(UnmanagedType.Interface)] out IAccessible a);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowText(IntPtr h, StringBuilder s, int n);
-    [StructLayout(LayoutKind.Sequential)] private struct P { public int X; public int Y; }
+    [StructLayout(LayoutKind.Sequential)] private struct POINT { public int X; public int Y; }
     private delegate bool EnumProc(IntPtr h, IntPtr p);
     /// <summary>
     /// Returns the text between the last '&lt;' and the last '&gt;' of the window title, e.g. "Name
@@ -144,7 +144,7 @@ internal class Games
             catch { return true; }
             Rectangle r = Locate(h);
             if (r.IsEmpty) return true;
-            P pt = new P { X = r.X, Y = r.Y };
+            POINT pt = new POINT { X = r.X, Y = r.Y };
             // The button is a child of the conversation window, so its position must be in client
             // coordinates.
             ScreenToClient(h, ref pt);

@@ -26,13 +26,13 @@ internal static class InstallSupport {
         string assemblyPath=Path.Combine(root,@"WinkControl-Overlay-InteropFix\LorbeVan.WinkControl.dll");
         string fullName=System.Reflection.AssemblyName.GetAssemblyName(assemblyPath).FullName;string version=System.Reflection.AssemblyName.GetAssemblyName(assemblyPath).Version.ToString();
         using(RegistryKey hk=RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,RegistryView.Registry64))
-        foreach(string hive in new[]{@"Software\Classes\",@"Software\Classes\WOW6432Node\"}){
-            string view=hive+@"CLSID\"+Contact;
-            Set(hk,view,"AppID",App);Set(hk,view+@"\LocalServer32","","\""+Path.Combine(apps,"wlcomm.exe")+"\"");Set(hk,view+@"\LocalServer32","ServerExecutable",Path.Combine(apps,"wlcomm.exe"));
-            Set(hk,hive+@"AppID\"+App,"","LorbeVan Contacts");
-            string win=hive+@"CLSID\"+Wink;Set(hk,win,"","LorbeVan WinkControl");using(RegistryKey control=hk.CreateSubKey(win+@"\Control")){}Set(hk,win+@"\ProgId","","LorbeVan.WinkControlOverlay");foreach(string key in new[]{win+@"\InprocServer32",win+@"\InprocServer32\"+version}){
+        foreach(string view in new[]{@"Software\Classes\",@"Software\Classes\WOW6432Node\"}){
+            string contact=view+@"CLSID\"+Contact;
+            Set(hk,contact,"AppID",App);Set(hk,contact+@"\LocalServer32","","\""+Path.Combine(apps,"wlcomm.exe")+"\"");Set(hk,contact+@"\LocalServer32","ServerExecutable",Path.Combine(apps,"wlcomm.exe"));
+            Set(hk,view+@"AppID\"+App,"","LorbeVan Contacts");
+            string win=view+@"CLSID\"+Wink;Set(hk,win,"","LorbeVan WinkControl");using(RegistryKey control=hk.CreateSubKey(win+@"\Control")){}Set(hk,win+@"\ProgId","","LorbeVan.WinkControlOverlay");foreach(string key in new[]{win+@"\InprocServer32",win+@"\InprocServer32\"+version}){
                 Set(hk,key,"","mscoree.dll");Set(hk,key,"ThreadingModel","Both");Set(hk,key,"Class","LorbeVan.Winks.WinkControl");Set(hk,key,"Assembly",fullName);Set(hk,key,"RuntimeVersion","v4.0.30319");Set(hk,key,"CodeBase",new Uri(assemblyPath).AbsoluteUri);}
-            Set(hk,hive+@"LorbeVan.WinkControlOverlay\CLSID","",Wink);
+            Set(hk,view+@"LorbeVan.WinkControlOverlay\CLSID","",Wink);
         }
     }
     public static void Shortcuts(string root){
@@ -47,8 +47,8 @@ internal static class InstallSupport {
     public static void RemoveOwned(string root){
         string normalizedRoot=root.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
         string normalizedUri=new Uri(normalizedRoot).AbsoluteUri;
-        using(RegistryKey hk=RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,RegistryView.Registry64))foreach(string hive in new[]{@"Software\Classes\",@"Software\Classes\WOW6432Node\"}) {
-            using(RegistryKey clsid=hk.OpenSubKey(hive+"CLSID",true)){
+        using(RegistryKey hk=RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,RegistryView.Registry64))foreach(string view in new[]{@"Software\Classes\",@"Software\Classes\WOW6432Node\"}) {
+            using(RegistryKey clsid=hk.OpenSubKey(view+"CLSID",true)){
                 if(clsid!=null)foreach(string id in clsid.GetSubKeyNames()){
                     bool owned=false;
                     foreach(string suffix in new[]{@"\LocalServer32",@"\InprocServer32"})using(RegistryKey child=clsid.OpenSubKey(id+suffix)){
@@ -60,10 +60,10 @@ internal static class InstallSupport {
                     if(owned)clsid.DeleteSubKeyTree(id,false);
                 }
             }
-            using(RegistryKey wink=hk.OpenSubKey(hive+@"LorbeVan.WinkControlOverlay\CLSID")){
-                if(wink!=null&&Convert.ToString(wink.GetValue(""))==Wink)hk.DeleteSubKeyTree(hive+@"LorbeVan.WinkControlOverlay",false);
+            using(RegistryKey wink=hk.OpenSubKey(view+@"LorbeVan.WinkControlOverlay\CLSID")){
+                if(wink!=null&&Convert.ToString(wink.GetValue(""))==Wink)hk.DeleteSubKeyTree(view+@"LorbeVan.WinkControlOverlay",false);
             }
-            hk.DeleteSubKeyTree(hive+@"AppID\"+App,false);
+            hk.DeleteSubKeyTree(view+@"AppID\"+App,false);
         }
         foreach(string link in new[]{Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"LorbeVan Messenger.lnk"),Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),@"LorbeVan\LorbeVan Messenger.lnk")})
             try { File.Delete(link); } catch { }

@@ -63,13 +63,13 @@ internal class PublicLauncher
         if (!Port(1863) || !Port(1864)) throw new IOException("La liaison LorbeVan n'a pas démarré.");
       }
       string expected = Path.Combine(Root, "Contacts-Test\\wlcomm.exe");
-      bool serviceCommand = false;
+      bool serviceRunning = false;
       foreach (Process p in Process.GetProcessesByName("wlcomm")) {
         string path = p.MainModule.FileName;
         if (!path.Equals(expected, StringComparison.OrdinalIgnoreCase)) throw new IOException("Fermez l'autre version de Messenger avant de lancer LorbeVan.");
-        serviceCommand = true;
+        serviceRunning = true;
       }
-      if (!serviceCommand) { Start("Contacts-Test\\wlcomm.exe", "-Embedding"); Thread.Sleep(600); }
+      if (!serviceRunning) { Start("Contacts-Test\\wlcomm.exe", "-Embedding"); Thread.Sleep(600); }
       Start("Messenger-LorbeVan\\msnmsgr.exe", "");
       Start("Community-News\\LorbeVanCommunityNews.exe", "");
       Start("Now-Playing\\LorbeVanNowPlaying.exe", "");

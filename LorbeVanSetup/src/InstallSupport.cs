@@ -52,16 +52,16 @@ internal static class InstallSupport
   // The 64-bit view plus the explicit WOW6432Node prefix write both registry views, so 32-bit and
   // 64-bit clients find the classes.
   using(RegistryKey k=RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,RegistryView.Registry64))
-  foreach(string env in new[]{@"Software\Classes\",@"Software\Classes\WOW6432Node\"})
+  foreach(string view in new[]{@"Software\Classes\",@"Software\Classes\WOW6432Node\"})
   {
-   string c=env+@"CLSID\"+Contact;
+   string c=view+@"CLSID\"+Contact;
    Set(k,c,"AppID",App);
    // The default value is quoted because the install path may contain spaces; ServerExecutable
    // keeps the bare path.
    Set(k,c+@"\LocalServer32","",@""""+Path.Combine(dir,"wlcomm.exe")+@"""");
    Set(k,c+@"\LocalServer32","ServerExecutable",Path.Combine(dir,"wlcomm.exe"));
-   Set(k,env+@"AppID\"+App,"","LorbeVan Contacts");
-   string w=env+@"CLSID\"+Wink;
+   Set(k,view+@"AppID\"+App,"","LorbeVan Contacts");
+   string w=view+@"CLSID\"+Wink;
    Set(k,w,"","LorbeVan WinkControl");
    // An empty Control subkey marks the class as a control; only the key's presence counts.
    using(k.CreateSubKey(w+@"\Control")){}
@@ -70,7 +70,7 @@ internal static class InstallSupport
    { Set(k,ip,"","mscoree.dll"); Set(k,ip,"ThreadingModel","Both"); Set(k,ip,"Class","LorbeVan.Winks.WinkControl");
     // CodeBase is a file URI, which is why removal also compares against the URI form of the root.
     Set(k,ip,"Assembly",asmName); Set(k,ip,"RuntimeVersion","v4.0.30319"); Set(k,ip,"CodeBase",new Uri(winkPath).AbsoluteUri); }
-   Set(k,env+@"LorbeVan.WinkControlOverlay\CLSID","",Wink);
+   Set(k,view+@"LorbeVan.WinkControlOverlay\CLSID","",Wink);
   }
  }
  public static void Shortcuts(string root)
@@ -94,9 +94,9 @@ internal static class InstallSupport
   string rootPrefix=root.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
   string rootPrefixUrl=new Uri(rootPrefix).AbsoluteUri;
   using(RegistryKey hive=RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,RegistryView.Registry64))
-   foreach(string environment in new[]{@"Software\Classes\",@"Software\Classes\WOW6432Node\"})
+   foreach(string view in new[]{@"Software\Classes\",@"Software\Classes\WOW6432Node\"})
    {
-    using(RegistryKey cls=hive.OpenSubKey(environment+"CLSID",true))
+    using(RegistryKey cls=hive.OpenSubKey(view+"CLSID",true))
     {
      if(cls!=null)
       foreach(string clsid in cls.GetSubKeyNames())
@@ -120,10 +120,10 @@ internal static class InstallSupport
       }
     }
     // The ProgId is deleted only while it still points at this control's CLSID.
-    using(RegistryKey progId=hive.OpenSubKey(environment+@"LorbeVan.WinkControlOverlay\CLSID"))
+    using(RegistryKey progId=hive.OpenSubKey(view+@"LorbeVan.WinkControlOverlay\CLSID"))
      if(progId!=null && Convert.ToString(progId.GetValue(""))==Wink)
-      hive.DeleteSubKeyTree(environment+@"LorbeVan.WinkControlOverlay",false);
-    hive.DeleteSubKeyTree(environment+@"AppID\"+App,false);
+      hive.DeleteSubKeyTree(view+@"LorbeVan.WinkControlOverlay",false);
+    hive.DeleteSubKeyTree(view+@"AppID\"+App,false);
    }
   foreach(string file in new[]{
    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
