@@ -92,7 +92,7 @@ namespace LorbeVan.Winks {
                     // applies no extra fade.
                     var blend = new BLEND { Op = 0, Flags = 0, Alpha = 255, Format = 1 };
                     // Flag 0x0010 (SWP_NOACTIVATE) moves and sizes the layer without taking focus.
-                    SetWindowPos(Handle, IntPtr.Zero, wr.L - clientTopLeft.X, wr.T - clientTopLeft.Y, size.W, size.H, 0x0010);
+                    SetWindowPos(Handle, IntPtr.Zero, pos.X, pos.Y, size.W, size.H, 0x0010);
                     // Flag 2 is ULW_ALPHA; a failure throws with the Win32 error code.
                     if (!UpdateLayeredWindow(Handle, screenDc, ref pos, ref size, memDc, ref origin, 0, ref blend, 2)) throw new Win32Exception(Marshal.GetLastWin32Error());
                     // Command 4 (SW_SHOWNOACTIVATE) shows the layer without activating it.

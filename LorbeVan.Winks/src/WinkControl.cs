@@ -507,8 +507,8 @@ namespace LorbeVan.Winks
             ready=1;movie=uri.AbsoluteUri;
             try
             {
-                var downloader=new LocalHttpDownloader();downloader.uri=uri;Func<byte[]> work=downloader.Download;
-                var bytes=await System.Threading.Tasks.Task.Run(work);
+                var downloader=new LocalHttpDownloader();downloader.uri=uri;
+                var bytes=await Task.Run(downloader.Download);
                 if(!IsDisposed)
                 {
                     AcceptBytes(bytes);

@@ -104,10 +104,10 @@ internal class PublicTransport
         {
             ReadLoop reader = new ReadLoop();
             reader.state = state;
-            response = await Task.Run(new Func<Dictionary<string, object>>(state.Open));
+            response = await Task.Run(state.Open);
             state.session = (string)response["session"];
             reader.stream = client.GetStream();
-            Task readTask = Task.Run(new Func<Task>(reader.Run));
+            Task readTask = Task.Run(reader.Run);
             while (!state.stop.IsCancellationRequested)
             {
                 byte[] outgoing;
@@ -118,7 +118,7 @@ internal class PublicTransport
                 data.reader = reader;
                 data.state = state;
                 data.data = outgoing;
-                response = await Task.Run(new Func<Dictionary<string, object>>(data.Exchange));
+                response = await Task.Run(data.Exchange);
                 byte[] bytes = Convert.FromBase64String((string)response["data"]);
                 if (bytes.Length > 0) await reader.stream.WriteAsync(bytes, 0, bytes.Length);
                 // The service reports the remote side closed, which ends the relay even while the
@@ -245,8 +245,7 @@ internal class PublicTransport
             }
             try
             {
-                string func() { return Request(service, method, body, auth); }
-                string response = await Task.Run((Func<string>)func);
+                string response = await Task.Run(() => Request(service, method, body, auth));
                 await Reply(s, 200, response);
             }
             catch (WebException e)
@@ -262,7 +261,7 @@ internal class PublicTransport
             }
         }
         catch (Exception e) { Log(e); }
-        finally { if (c != null) ((IDisposable)c).Dispose(); }
+        finally { if (c != null) c.Dispose(); }
     }
 
     static async Task Reply(NetworkStream s, int code, string text)

@@ -101,7 +101,7 @@ internal class UpdateNotice : Form
         var later = new Button { Text = "Plus tard", Bounds = new Rectangle(22,155,100,32), FlatStyle = FlatStyle.Flat };
         var download = new Button { Text = "Télécharger la mise à jour", Bounds = new Rectangle(155,155,250,32), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(115,65,182) };
         later.Click += delegate { Close(); };
-        download.Click += delegate { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://vendor.example/messenger-telecharger.php") { UseShellExecute = true }); Close(); } catch { MessageBox.Show("Ouvrez vendor.example/messenger-telecharger.php pour télécharger la mise à jour.", "LorbeVan"); } };
+        download.Click += delegate { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(UpdateCheck.Page) { UseShellExecute = true }); Close(); } catch { MessageBox.Show("Ouvrez vendor.example/messenger-telecharger.php pour télécharger la mise à jour.", "LorbeVan"); } };
         Controls.AddRange(new Control[] { title, body, later, download });
     }
 
